@@ -139,7 +139,7 @@ namespace check_sophos_sec
 				
 				// Text for Output
 				strMessage = "\0";
-				strRData = "\0";
+				strRData = "";
 				strPerfData = "\0";
 				
 				// ------------ Open database -------------
@@ -234,6 +234,7 @@ namespace check_sophos_sec
 					// Stored per row, so the registry already holds the progress made if a later
 					// row fails.
 					registryKeyPlugin.SetValue("LastEventID", eventID);
+					registryKeyPlugin.Close();
 				}
 				
 				if (debug) Console.WriteLine("\r\n *** END (" + Conversions.ToString(eventCount) + " new events in database) ***");
@@ -245,9 +246,9 @@ namespace check_sophos_sec
 				Reader.Close();
 				DBconnection.Close();
 				
-				// A length of 1 means no events; this replacement also ends in " - " so the
+				// An empty text means no events; this replacement also ends in " - " so the
 				// three-character trim below still fits.
-				if (strRData.Length == 1) strRData = "No new events in database. - ";
+				if (strRData.Length == 0) strRData = "No new events in database. - ";
 				
 				// Drops the trailing " - "; text after " | " is the performance data used for
 				// graphs.
