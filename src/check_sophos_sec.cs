@@ -279,7 +279,7 @@ namespace check_sophos_sec
 		}
 		
 		/// <summary>
-		/// ÖÖffentliche Funktion pluginTimedout
+		/// Öffentliche Funktion pluginTimedout
 		/// Wird aufgerufen, wenn Zeit wurde Timer-Timeoutzeit erreicht wurde.
 		/// Ruft ExitToNagios auf
 		/// </summary>
@@ -294,7 +294,7 @@ namespace check_sophos_sec
 		}
 		
 		/// <summary>
-		/// ÖÖffentliche Funktion PrintHelp
+		/// Öffentliche Funktion PrintHelp
 		/// OK | Ausgabe Helpnachricht auf Konsole und beenden
 		/// </summary>
 		/// <remarks></remarks>
@@ -319,7 +319,7 @@ namespace check_sophos_sec
 		}
 		
 		/// <summary>
-		/// ÖÖffentliche Function PrintUsage
+		/// Öffentliche Function PrintUsage
 		/// OK | Ausgabe der Usagemeldung auf Konsole und beenden
 		/// </summary>
 		/// <remarks></remarks>
@@ -333,7 +333,7 @@ namespace check_sophos_sec
 		}
 		
 		/// <summary>
-		/// ÖÖffentliche Function PrintVersion
+		/// Öffentliche Function PrintVersion
 		/// OK | Ausgabe der Versionsmeldung auf Konsole und beenden
 		/// </summary>
 		/// <remarks></remarks>
@@ -347,6 +347,4 @@ namespace check_sophos_sec
 		}
 	}
 }
-#pragma warning restore 436
-#pragma warning restore 436
 #pragma warning restore 436
