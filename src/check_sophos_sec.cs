@@ -58,7 +58,7 @@ namespace check_sophos_sec
 			// The code can only rise, so a later OK cannot hide an earlier CRITICAL; e.g. setting
 			// 2 and then 0 still leaves 2.
 			set {
-				if ((value > _returnCode))
+				if (value > _returnCode)
 					_returnCode = value;
 			}
 			 get => _returnCode;
@@ -83,7 +83,7 @@ namespace check_sophos_sec
 		
 		static check_sophos_sec()
 		{
-			_returnCode = 0;
+			_returnCode = OK;
 			// Defaults used when the matching arguments are absent; sql stays null unless given,
 			// leaving the data source empty.
 			database = "SOPHOS521";
@@ -152,7 +152,7 @@ namespace check_sophos_sec
 				} catch (Exception ex1) {
 					if (debug) Console.WriteLine(ex1.Message);
 					// Exits the process, so execution never continues with a closed connection.
-					ExitToNagios(3, "Failed to open database " + database);
+					ExitToNagios(UNKNOWN, "Failed to open database " + database);
 				}
 				
 				// ------------ Get latest Event_ID saved in CurrentUser Registry -------------
@@ -185,7 +185,7 @@ namespace check_sophos_sec
 					registryKeyPlugin.Close();
 					
 					// Exits here, so the Close below only runs on the else branch.
-					ExitToNagios(0, "Plugin initialising. Wait for next run.");
+					ExitToNagios(OK, "Plugin initialising. Wait for next run.");
 				} else {
 					// Get lastID
 					registryKeyPlugin = Registry.CurrentUser.OpenSubKey(subKeyName);
@@ -226,7 +226,7 @@ namespace check_sophos_sec
 					strRData = strRData + string.Format("Date: {1} - Computer: {2} - ThreatName: {3} - FullPath: {4} - ", eventID, date_, computername, threatName, fullPath, "\r\n");
 					eventCount = checked(eventCount + 1);
 					// Any new detection makes the whole result CRITICAL.
-					ReturnCode = 2;
+					ReturnCode = CRITICAL;
 					
 					// -------- Save LastID in CurrentUser Registry --------
 					
@@ -256,7 +256,7 @@ namespace check_sophos_sec
 				
 			} catch (Exception ex2) {
 				if (debug) Console.WriteLine("Exception" + ex2.StackTrace);
-				ExitToNagios(3, "UNKNOWN: Internal Plugin Error. " + ex2.Message);
+				ExitToNagios(UNKNOWN, "UNKNOWN: Internal Plugin Error. " + ex2.Message);
 			}
 		}
 		
@@ -265,13 +265,13 @@ namespace check_sophos_sec
 			// Stops the timer first so a timeout cannot print a second result while this one is
 			// exiting.
 			timer.Enabled = false;
-			if ((returnCode == 0))
+			if (returnCode == OK)
 				Console.WriteLine("Thread-Alerts OK: " + message + "\r\n");
-			else if ((returnCode == 1))
+			else if (returnCode == WARNING)
 				Console.WriteLine("Thread-Alerts WARNING: " + message + "\r\n");
-			else if ((returnCode == 2))
+			else if (returnCode == CRITICAL)
 				Console.WriteLine("Thread-Alerts CRITICAL: " + message + "\r\n");
-			else if ((returnCode == 3))
+			else if (returnCode == UNKNOWN)
 				Console.WriteLine(message + "\r\n");
 			// Exit codes follow the OK, WARNING, CRITICAL and UNKNOWN constants; code 3 prints the
 			// message with no prefix.
@@ -290,7 +290,7 @@ namespace check_sophos_sec
 		{
 			// Runs on a timer thread and exits the whole process, even while the main thread is
 			// blocked in a query.
-			ExitToNagios(3, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
+			ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
 		}
 		
 		/// <summary>
@@ -315,7 +315,7 @@ namespace check_sophos_sec
 			Console.WriteLine("     help     - Show this text");
 			Console.WriteLine("     debug    - Print details. NOT for use with nagios");
 			// A null message with code 3 prints just a blank line and then exits.
-			ExitToNagios(3, null);
+			ExitToNagios(UNKNOWN, null);
 		}
 		
 		/// <summary>
@@ -329,7 +329,7 @@ namespace check_sophos_sec
 			Console.WriteLine("check_sophos_sec sql=<SERVER\\INSTANCE>\r\n");
 			Console.WriteLine("Copyright (C) 2015 SydeLin GmbH");
 			Console.WriteLine("Report Bugs to: support@vendor.example");
-			ExitToNagios(3, null);
+			ExitToNagios(UNKNOWN, null);
 		}
 		
 		/// <summary>
@@ -343,7 +343,7 @@ namespace check_sophos_sec
 			Console.WriteLine("check_sophos_sec - Version 1.0");
 			Console.WriteLine("Copyright (C) 2015 SydeLin GmbH");
 			Console.WriteLine("Report Bugs to: support@vendor.example");
-			ExitToNagios(3, null);
+			ExitToNagios(UNKNOWN, null);
 		}
 	}
 }
