@@ -100,7 +100,7 @@ namespace check_sophos_sec
 			OleDbDataReader Reader;
 			long eventID, lastEventID;
 			int eventCount;
-			string date_, computername, threatName, fullPath;
+			string date, computername, threatName, fullPath;
 			string strMessage;
 			string strRData;
 			string strPerfData;
@@ -205,7 +205,7 @@ namespace check_sophos_sec
 				
 				eventCount = 0;
 				eventID = 0;
-				date_ = null;
+				date = null;
 				computername = null;
 				threatName = null;
 				fullPath = null;
@@ -214,16 +214,16 @@ namespace check_sophos_sec
 				
 				while (Reader.Read()) {
 					eventID = Conversions.ToLong(Reader["ThreatInstanceID"]);
-					date_ = Reader["FirstDetectedAt"].ToString();
+					date = Reader["FirstDetectedAt"].ToString();
 					computername = Reader["Name"].ToString();
 					threatName = Reader["ThreatName"].ToString();
 					fullPath = Reader["FullFilePath"].ToString();
 					
-					if (debug) Console.WriteLine(string.Format("ID: {0} - Date: {1} - Computer: {2} - ThreatName: {3} - FullPath: {4}{5}", eventID, date_, computername, threatName, fullPath, "\r\n"));
+					if (debug) Console.WriteLine(string.Format("ID: {0} - Date: {1} - Computer: {2} - ThreatName: {3} - FullPath: {4}{5}", eventID, date, computername, threatName, fullPath, "\r\n"));
 					
 					// Format index 0 is skipped on purpose so the id is left out; each entry ends
 					// with " - ", which is cut off before output.
-					strRData = strRData + string.Format("Date: {1} - Computer: {2} - ThreatName: {3} - FullPath: {4} - ", eventID, date_, computername, threatName, fullPath, "\r\n");
+					strRData = strRData + string.Format("Date: {1} - Computer: {2} - ThreatName: {3} - FullPath: {4} - ", eventID, date, computername, threatName, fullPath, "\r\n");
 					eventCount = checked(eventCount + 1);
 					// Any new detection makes the whole result CRITICAL.
 					ReturnCode = CRITICAL;
