@@ -130,7 +130,7 @@ namespace check_sophos_sec
 				// Debug
 				if (debug) {
 					Console.WriteLine("Database: " + database);
-					Console.WriteLine("Timeout: " + Conversions.ToString(timeout));
+					Console.WriteLine("Timeout: " + timeout);
 				}
 				
 				// Timeout
@@ -193,7 +193,7 @@ namespace check_sophos_sec
 				}
 				registryKeyPlugin.Close();
 				
-				if (debug) Console.WriteLine("Last Event_ID: " + Conversions.ToString(lastEventID));
+				if (debug) Console.WriteLine("Last Event_ID: " + lastEventID);
 				
 				// ------------ Main Database Query -------------
 				
@@ -237,10 +237,10 @@ namespace check_sophos_sec
 					registryKeyPlugin.Close();
 				}
 				
-				if (debug) Console.WriteLine("\r\n *** END (" + Conversions.ToString(eventCount) + " new events in database) ***");
+				if (debug) Console.WriteLine("\r\n *** END (" + eventCount + " new events in database) ***");
 				
-				strMessage = Conversions.ToString(eventCount) + " new Events in database. ";
-				strPerfData = "events=" + Conversions.ToString(eventCount);
+				strMessage = eventCount + " new Events in database. ";
+				strPerfData = "events=" + eventCount;
 				
 				// Beenden
 				Reader.Close();
@@ -290,7 +290,7 @@ namespace check_sophos_sec
 		{
 			// Runs on a timer thread and exits the whole process, even while the main thread is
 			// blocked in a query.
-			ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + Conversions.ToString(timeout) + " sec)");
+			ExitToNagios(UNKNOWN, "UNKNOWN: Plugin terminated. Timeout achieve (" + timeout + " sec)");
 		}
 		
 		/// <summary>
